@@ -164,7 +164,7 @@ namespace VelraVia
             // SprintWhileAiming it either drops the aim or cancels the run.
             if (aiming && run && movedir.sqrMagnitude > 0.01f)
             {
-                if (Plugin.SprintWhileAiming.Value == SprintMode.Blocks)
+                if (Plugin.SprintWhileAiming.Value == SprintRule.EndsAim)
                 {
                     aiming = false;
                     _toggled = false;

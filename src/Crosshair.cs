@@ -38,7 +38,7 @@ namespace VelraVia
             // A postfix, so it runs after the game has settled the vanilla crosshair for the
             // frame.
             Plugin.PatchMethod(harmony, typeof(Hud), "UpdateCrosshair", typeof(Crosshair),
-                null, nameof(AfterUpdateCrosshair));
+                null, nameof(AfterUpdateCrosshair), Priority.Normal);
         }
 
         internal static void MarkDirty()

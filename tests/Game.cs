@@ -1,0 +1,78 @@
+// Test helpers: each test starts the plugin through the host's steps, in a process that looks fresh to it.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using BepInEx.Logging;
+using UnityEngine;
+using VelraVia.Example;
+using Xunit;
+
+namespace VelraVia.Tests
+{
+    [CollectionDefinition("game", DisableParallelization = true)]
+    public class GameCollection
+    {
+    }
+
+    [Collection("game")]
+    public abstract class GameTest : IDisposable
+    {
+        private static readonly List<(FieldInfo, object)> Statics = new List<(FieldInfo, object)>();
+        protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "velravia-test-" + Guid.NewGuid().ToString("N"));
+        protected Plugin Plugin;
+
+        /// <summary>The static state of the plugin and of the game, as a new process has it.</summary>
+        static GameTest()
+        {
+            foreach (Assembly assembly in new[] { typeof(Plugin).Assembly, typeof(Player).Assembly, typeof(ManualLogSource).Assembly })
+                foreach (Type type in assembly.GetTypes())
+                {
+                    if (type.ContainsGenericParameters) continue;
+                    RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!field.IsLiteral) Statics.Add((field, field.GetValue(null)));
+                }
+        }
+
+        protected GameTest()
+        {
+            Directory.CreateDirectory(ConfigDir);
+            foreach ((FieldInfo field, object value) in Statics)
+            {
+                if (!field.IsInitOnly) field.SetValue(null, value);
+                else if (value is IDictionary || (value is IList && !(value is Array)) || (value != null && field.FieldType.Name.StartsWith("HashSet")))
+                    value.GetType().GetMethod("Clear").Invoke(value, null);
+            }
+        }
+
+        protected string ConfigFile => Path.Combine(ConfigDir, Plugin.Guid + ".cfg");
+
+        /// <summary>Loads the plugin and the world, as the example does.</summary>
+        protected Plugin Start(params string[] otherPlugins) => Plugin = Host.Start(ConfigDir, otherPlugins);
+
+        protected static Player Player => GameScene.Player;
+        protected static Camera Camera => GameScene.Camera.GetComponent<Camera>();
+        protected static List<string> Log => ManualLogSource.History;
+
+        protected static void Frames(int count) => Engine.RunFrames(count);
+
+        protected static void Tap(KeyCode key)
+        {
+            Input.Press(key);
+            Engine.RunFrame();
+            Input.Release(key);
+        }
+
+        /// <summary>The camera's place in the eye's space: x right, y up, z along the look.</summary>
+        protected static Vector3 FromEye => Player.m_eye.InverseTransformPoint(GameScene.Camera.transform.position);
+
+        public void Dispose()
+        {
+            Host.Stop();
+            Directory.Delete(ConfigDir, true);
+        }
+    }
+}
