@@ -93,7 +93,7 @@ public class Character : MonoBehaviour
     public bool IsRunning() => m_running;
     public Vector3 GetVelocity() => m_currentVel;
 
-    /// <summary>Off: only the character's shadow is drawn.</summary>
+    /// <summary>Off: the character is not drawn at all, its shadow included.</summary>
     public void SetVisible(bool visible) => m_visible = visible;
 
     /// <summary>stand-in only: whether SetVisible last made the character visible.</summary>
@@ -377,6 +377,9 @@ public class Player : Humanoid
     {
         float dt = Time.fixedDeltaTime;
         UpdateActions(dt);
+        // The game's close view: the local character is hidden, shadow and all, while the camera is at its head.
+        if (this == m_localPlayer && GameCamera.instance != null && m_eye != null)
+            SetVisible((GameCamera.instance.transform.position - m_eye.position).magnitude > 0.3f);
         if (IsAttached()) return;
         UpdateMotion(dt);
         // The body turns to the look while it should face the camera, else toward where it walks.
