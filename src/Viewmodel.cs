@@ -422,6 +422,9 @@ internal static class Viewmodel
             Vector3 scale = source.transform.lossyScale;
             held.Scale = Mathf.Max(0.0001f, (Mathf.Abs(scale.x) + Mathf.Abs(scale.y) + Mathf.Abs(scale.z)) / 3f);
 
+            // HIERARCHY: the clone goes under the root, which follows the camera. This comes before
+            // Measure, which skips what is not active in the hierarchy (all of it under the holder).
+            clone.transform.SetParent(_root.transform, false);
             Bounds bounds = Measure(held);
             held.Shape = CrossbowFit.Get(held.Name, bounds);
 
@@ -429,8 +432,6 @@ internal static class Viewmodel
             if (ItemTurns.TryGetValue(held.Name, out Vector3 extra))
                 held.Shape.Extra = Quaternion.Euler(extra);
 
-            // HIERARCHY: the clone goes under the root, which follows the camera.
-            clone.transform.SetParent(_root.transform, false);
             // The clone root is reset here. From now on Place sets its pose every frame, and Sync
             // never touches it.
             clone.transform.localPosition = Vector3.zero;
