@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx.Logging;
@@ -24,7 +25,8 @@ namespace VelraVia.Tests
         protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "velravia-test-" + Guid.NewGuid().ToString("N"));
         protected Plugin Plugin;
 
-        /// <summary>The static state of the plugin and of the game, as a new process has it.</summary>
+        /// <summary>The static state of the plugin and of the game, as a new process has it: plain fields by value,
+        /// read-only collections by their contents.</summary>
         static GameTest()
         {
             foreach (Assembly assembly in new[] { typeof(Plugin).Assembly, typeof(Player).Assembly, typeof(ManualLogSource).Assembly })
@@ -33,7 +35,19 @@ namespace VelraVia.Tests
                     if (type.ContainsGenericParameters) continue;
                     RuntimeHelpers.RunClassConstructor(type.TypeHandle);
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!field.IsLiteral) Statics.Add((field, field.GetValue(null)));
+                    {
+                        if (field.IsLiteral) continue;
+                        object value = field.GetValue(null);
+                        if (!field.IsInitOnly) Statics.Add((field, value));
+                        else if (value is IDictionary dictionary)
+                        {
+                            var entries = new List<object>();
+                            foreach (DictionaryEntry entry in dictionary) entries.Add(entry);
+                            Statics.Add((field, entries));
+                        }
+                        else if (value is IEnumerable items && value.GetType().GetMethod("Clear") != null)
+                            Statics.Add((field, items.Cast<object>().ToList()));
+                    }
                 }
         }
 
@@ -42,9 +56,18 @@ namespace VelraVia.Tests
             Directory.CreateDirectory(ConfigDir);
             foreach ((FieldInfo field, object value) in Statics)
             {
-                if (!field.IsInitOnly) field.SetValue(null, value);
-                else if (value is IDictionary || (value is IList && !(value is Array)) || (value != null && field.FieldType.Name.StartsWith("HashSet")))
-                    value.GetType().GetMethod("Clear").Invoke(value, null);
+                if (!field.IsInitOnly)
+                {
+                    field.SetValue(null, value);
+                    continue;
+                }
+                object collection = field.GetValue(null);
+                collection.GetType().GetMethod("Clear").Invoke(collection, null);
+                foreach (object item in (List<object>)value)
+                {
+                    if (collection is IDictionary dictionary) dictionary.Add(((DictionaryEntry)item).Key, ((DictionaryEntry)item).Value);
+                    else collection.GetType().GetMethod("Add").Invoke(collection, new[] { item });
+                }
             }
         }
 

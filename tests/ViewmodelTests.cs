@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -12,20 +11,6 @@ namespace VelraVia.Tests
     public class ViewmodelTests : GameTest
     {
         private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
-        private static Dictionary<string, CrossbowShape> _table;
-        private static Dictionary<string, CrossbowShape> Table =>
-            (Dictionary<string, CrossbowShape>)typeof(CrossbowFit).GetField("Table", Hidden).GetValue(null);
-
-        /// <summary>GameTest empties every read-only static collection, the crossbow table too, which a fresh
-        /// process has full: it is kept as loaded and put back before each test.</summary>
-        [ModuleInitializer]
-        internal static void KeepTable() => _table = new Dictionary<string, CrossbowShape>(Table);
-
-        public ViewmodelTests()
-        {
-            foreach (KeyValuePair<string, CrossbowShape> row in _table) Table[row.Key] = row.Value;
-        }
 
         private static Transform Root => ((GameObject)typeof(Viewmodel).GetField("_root", Hidden).GetValue(null)).transform;
         private static Transform Child(string start) =>
