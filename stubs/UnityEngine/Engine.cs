@@ -11,7 +11,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         internal static readonly List<Camera> Cameras = new List<Camera>();
         internal static readonly List<Collider> Colliders = new List<Collider>();
-        private static readonly List<GameObject> Roots = new List<GameObject>();
+        internal static readonly List<GameObject> Roots = new List<GameObject>();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
         private static float _fixedTime;
 
@@ -158,7 +158,8 @@ namespace UnityEngine
             if (Held.Remove(key)) Up.Add(key);
         }
 
-        /// <summary>stand-in only: an axis ("Mouse X", "Mouse Y", "Mouse ScrollWheel") for the next frame.</summary>
+        /// <summary>stand-in only: an axis ("Mouse X", "Mouse Y", "Mouse ScrollWheel", the stick's sideways "Horizontal")
+        /// for the next frame.</summary>
         public static void SetAxis(string axis, float value) => Axes[axis] = value;
 
         internal static void EndFrame()

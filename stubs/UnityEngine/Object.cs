@@ -112,6 +112,14 @@ namespace UnityEngine
             foreach (Type type in components) AddComponent(type);
         }
 
+        /// <summary>The first active object with this name.</summary>
+        public static GameObject Find(string name)
+        {
+            foreach (GameObject found in Engine.Roots)
+                if (!found.destroyed && found.activeInHierarchy && found.name == name) return found;
+            return null;
+        }
+
         public bool activeSelf => _active;
 
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);

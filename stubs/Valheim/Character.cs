@@ -286,6 +286,9 @@ public class Player : Humanoid
     public float m_lookYaw;
     public float m_lookPitch;
 
+    private Transform m_head;
+    private Vector3 m_eyeOffset;
+
     /// <summary>stand-in only: what the host sets for the player's state.</summary>
     public bool m_placeMode, m_inEmote, m_intro, m_inBed, m_inCutscene, m_attached;
     public IDoodadController m_doodadController;
@@ -301,6 +304,8 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+        m_head = m_animator != null ? m_animator.GetBoneTransform(HumanBodyBones.Head) : null;
+        if (m_head != null && m_eye != null) m_eyeOffset = m_head.InverseTransformPoint(m_eye.position);
     }
 
     private void OnDestroy()
@@ -356,10 +361,12 @@ public class Player : Humanoid
         UpdateEye();
     }
 
-    /// <summary>The eye looks where the player looks.</summary>
+    /// <summary>The eye stays at the head and looks where the player looks, however the bones are turned.</summary>
     private void UpdateEye()
     {
-        if (m_eye != null) m_eye.rotation = Quaternion.Euler(m_lookPitch, m_lookYaw, 0f);
+        if (m_eye == null) return;
+        if (m_head != null) m_eye.position = m_head.TransformPoint(m_eyeOffset);
+        m_eye.rotation = Quaternion.Euler(m_lookPitch, m_lookYaw, 0f);
     }
 
     private void Update()
@@ -418,7 +425,7 @@ public class PlayerController : MonoBehaviour
     private void Update()
     {
         if (m_character != Player.m_localPlayer || m_character.IsDead()) return;
-        var movedir = new Vector3(Axis(KeyCode.D, KeyCode.A), 0f, Axis(KeyCode.W, KeyCode.S));
+        var movedir = new Vector3(Axis(KeyCode.D, KeyCode.A) + Input.GetAxis("Horizontal"), 0f, Axis(KeyCode.W, KeyCode.S));
         m_character.SetControls(movedir, Input.GetKeyDown(KeyCode.Mouse0), Input.GetKey(KeyCode.Mouse0), false,
             Input.GetKeyDown(KeyCode.Mouse1), Input.GetKey(KeyCode.Mouse1), Input.GetKeyDown(KeyCode.Space), false,
             Input.GetKey(KeyCode.LeftShift), false);

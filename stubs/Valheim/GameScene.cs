@@ -193,7 +193,9 @@ public static class GameScene
         for (int i = 0; i < bindposes.Length; i++) bindposes[i] = skeleton[i].worldToLocalMatrix;
         body.sharedMesh.bindposes = bindposes;
 
-        Transform eye = Bone("EyePos", bones["Head"], new Vector3(0f, 0.1f, 0.1f));
+        // The eye sits at the head but beside the skeleton: the player keeps it there and turns it to the look, so
+        // a bone turned under it does not turn the look.
+        Transform eye = Bone("EyePos", root.transform, bones["Head"].position + new Vector3(0f, 0.1f, 0.1f));
         root.AddComponent<ZSyncAnimation>();
         var equipment = root.AddComponent<VisEquipment>();
         equipment.m_bodyModel = body;
