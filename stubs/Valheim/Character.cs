@@ -228,7 +228,8 @@ public class Humanoid : Character
 
     public virtual bool IsWeaponLoaded() => m_weaponLoaded;
 
-    /// <summary>The attack button: bows draw while it is held and shoot when it lets go, the rest strike at once.</summary>
+    /// <summary>The attack button: bows draw (their draw animation bool on) while it is held and shoot when it lets go,
+    /// the rest strike at once.</summary>
     protected void UpdateAttack(bool attack, bool attackHold, float dt)
     {
         m_attackTimer = Mathf.Max(0f, m_attackTimer - dt);
@@ -240,12 +241,14 @@ public class Humanoid : Character
             if (attackHold)
             {
                 m_drawTime = m_drawTime < 0f ? 0f : m_drawTime + dt;
+                m_zanim?.SetBool(template.m_drawAnimationState, true);
                 m_zanim?.SetFloat("drawpercent", GetAttackDrawPercentage());
                 return;
             }
             if (m_drawTime < 0f) return;
             float draw = GetAttackDrawPercentage();
             m_drawTime = -1f;
+            m_zanim?.SetBool(template.m_drawAnimationState, false);
             m_zanim?.SetFloat("drawpercent", 0f);
             Strike(weapon, template, draw);
             return;

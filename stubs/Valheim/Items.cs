@@ -1,5 +1,6 @@
 // Stands in for the game's items and ranged attacks: ItemDrop, Skills, Attack, Projectile (plain versions of the
 // game's: a projectile attack spawns its projectile with spread and speed, and pushes the shooter back).
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -130,10 +131,14 @@ public class Projectile : MonoBehaviour
     public Vector3 m_vel;
     public Character m_owner;
 
+    /// <summary>stand-in only: every shot fired, oldest first, for the host to find.</summary>
+    public static readonly List<Projectile> s_fired = new List<Projectile>();
+
     public void Setup(Character owner, Vector3 velocity)
     {
         m_owner = owner;
         m_vel = velocity;
+        s_fired.Add(this);
     }
 
     private void FixedUpdate()
