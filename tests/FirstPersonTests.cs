@@ -145,7 +145,7 @@ namespace VelraVia.Tests
         {
             FirstPerson();
             Frames(30);
-            Transform head = Player.m_eye.parent;
+            Transform head = Player.GetComponentInChildren<Animator>().GetBoneTransform(HumanBodyBones.Head);
             head.localPosition += Vector3.down * 0.3f;
             Frames(1);
             Assert.True(FromEye.y > 0.25f, FromEye.ToString());

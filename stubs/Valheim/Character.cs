@@ -120,7 +120,8 @@ public class Character : MonoBehaviour
         m_dodgeTimer = Mathf.Max(0f, m_dodgeTimer - dt);
         Vector3 position = transform.position;
         float water = Floating.GetLiquidLevel(position);
-        m_swimming = water - position.y > 1.4f;
+        // Deeper than the chest starts swimming; floating at that depth keeps it.
+        m_swimming = water - position.y > (m_swimming ? 1.3f : 1.4f);
         bool moving = m_moveDir.sqrMagnitude > 0.01f;
         m_running = m_run && moving && m_onGround && !m_swimming;
         float speed = (m_running ? m_runSpeed : m_speed) * GetMoveSpeedFactor();
