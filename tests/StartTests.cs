@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
+using UnityEngine;
+using UnityEngine.PostProcessing;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace VelraVia.Tests
@@ -41,6 +44,28 @@ namespace VelraVia.Tests
 
             Example.Host.Stop();
             Assert.All(Patched, p => Assert.False(Ours(p.Item1, p.Item2), p.Item1.Name + "." + p.Item2));
+        }
+
+        [Fact]
+        public void UnloadInFirstPersonPutsTheBodyDepthOfFieldAndViewsBack()
+        {
+            Start();
+            GameScene.Equip(GameScene.Crossbow);
+            Tap(KeyCode.V);
+            Frames(10);
+            Renderer body = Player.GetVisEquipment().m_bodyModel;
+            PostProcessingProfile profile = GameScene.Camera.GetComponent<PostProcessingBehaviour>().profile;
+            Transform view = GameObject.Find("VelraVia Viewmodel").transform;
+            Assert.Equal(ShadowCastingMode.ShadowsOnly, body.shadowCastingMode);
+            Assert.False(profile.depthOfField.enabled);
+            Assert.NotEqual(0, view.childCount);
+            Assert.NotNull(GameObject.Find("VelraVia Strafe Steps"));
+
+            UnityEngine.Object.Destroy(Example.Host.Manager);
+            Assert.Equal(ShadowCastingMode.On, body.shadowCastingMode);
+            Assert.True(profile.depthOfField.enabled);
+            Assert.Equal(0, view.childCount);
+            Assert.Null(GameObject.Find("VelraVia Strafe Steps"));
         }
     }
 }
