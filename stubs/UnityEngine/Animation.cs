@@ -51,7 +51,6 @@ namespace UnityEngine
         public readonly Dictionary<HumanBodyBones, string> bones = new Dictionary<HumanBodyBones, string>();
 
         public bool isHuman => bones.Count > 0;
-        public bool isValid => true;
     }
 
     public class Animator : Behaviour

@@ -135,14 +135,10 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         private static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static float GetAxis(string axis) => Axes.TryGetValue(axis, out float value) ? value : 0f;
         public static Vector2 mouseScrollDelta => new Vector2(0f, GetAxis("Mouse ScrollWheel"));
 
@@ -155,7 +151,7 @@ namespace UnityEngine
         /// <summary>stand-in only: the host lets a key go.</summary>
         public static void Release(KeyCode key)
         {
-            if (Held.Remove(key)) Up.Add(key);
+            Held.Remove(key);
         }
 
         /// <summary>stand-in only: an axis ("Mouse X", "Mouse Y", "Mouse ScrollWheel", the stick's sideways "Horizontal")
@@ -165,7 +161,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             Down.Clear();
-            Up.Clear();
             Axes.Clear();
         }
 

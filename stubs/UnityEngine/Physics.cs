@@ -33,8 +33,6 @@ namespace UnityEngine
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

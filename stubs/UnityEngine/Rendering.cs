@@ -112,7 +112,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -123,7 +122,6 @@ namespace UnityEngine
         public bool receiveShadows = true;
         public bool allowOcclusionWhenDynamic = true;
         public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
     }
 
     public class MeshRenderer : Renderer { }
@@ -210,26 +208,13 @@ namespace UnityEngine
 
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
 
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
-
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera camera in Engine.Cameras)
-                    if (camera.isActiveAndEnabled) return camera;
-                return null;
-            }
-        }
     }
 
     public class Light : Behaviour
     {
         public LightShadows shadows = LightShadows.Soft;
-        public Color color = Color.white;
-        public float intensity = 1f;
     }
 
     public class Texture : Object
@@ -252,7 +237,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
 
         public void SetPixels32(Color32[] colors)
         {

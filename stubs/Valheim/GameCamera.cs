@@ -94,7 +94,7 @@ public class GameCamera : MonoBehaviour
         Player player = Player.m_localPlayer;
         rot = player.m_eye.rotation;
         Vector3 eye = GetOffsetedEyePos();
-        Vector3 back = rot * Vector3.back;
+        Vector3 back = rot * -Vector3.forward;
         float distance = m_distance;
         if (Physics.SphereCast(eye, m_raycastWidth, back, out RaycastHit hit, distance, m_blockCameraMask, QueryTriggerInteraction.Ignore))
             distance = hit.distance;
