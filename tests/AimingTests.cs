@@ -13,9 +13,6 @@ namespace VelraVia.Tests
         private static readonly FieldInfo AccuracyMin = AccessTools.Field(typeof(Attack), "m_projectileAccuracyMin");
         private static float[] _inBurst;
 
-        private static void Near(Vector3 expected, Vector3 actual, float within) =>
-            Assert.True((expected - actual).magnitude < within, $"expected {expected}, got {actual}");
-
         /// <summary>The weapon's and the ammo's spread: accuracy and its minimum.</summary>
         private static float[] Spread()
         {

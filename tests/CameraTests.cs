@@ -9,32 +9,13 @@ namespace VelraVia.Tests
     {
         private static float Distance => GameScene.Camera.GetDistance();
 
-        /// <summary>Turns the wheel by notches (in when positive) for one frame.</summary>
-        private static void Wheel(float notches)
-        {
-            Input.SetAxis("Mouse ScrollWheel", 0.1f * notches);
-            Frames(1);
-        }
-
-        private static void Near(Vector3 want, float tolerance = 0.02f)
-        {
-            Vector3 got = FromEye;
-            Assert.True((got - want).magnitude < tolerance, $"camera at {got.x:0.000}, {got.y:0.000}, {got.z:0.000} from the eye, not {want}");
-        }
+        private static void Near(Vector3 want, float tolerance = 0.02f) => Near(want, FromEye, tolerance);
 
         /// <summary>Where the game's own camera is, right after a zoom step: the plugin would still be easing towards it.</summary>
         private static void AtTheGamesPlace()
         {
             Wheel(1f);
             Near(new Vector3(0f, 0f, -Distance), 0.001f);
-        }
-
-        private static GameObject Box(Vector3 center, Vector3 size)
-        {
-            var box = new GameObject("wall");
-            box.transform.position = center;
-            box.AddComponent<BoxCollider>().size = size;
-            return box;
         }
 
         /// <summary>A mount with a saddle one metre up, as a tamed animal carries it.</summary>

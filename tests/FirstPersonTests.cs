@@ -23,23 +23,6 @@ namespace VelraVia.Tests
             Frames(5);
         }
 
-        private static void Near(Vector3 expected, Vector3 actual, float within = 0.005f) =>
-            Assert.True((expected - actual).magnitude < within, $"expected {expected}, got {actual}");
-
-        private static BoxCollider Box(Vector3 center, Vector3 size)
-        {
-            var box = new GameObject("Wall").AddComponent<BoxCollider>();
-            box.transform.position = center;
-            box.size = size;
-            return box;
-        }
-
-        private static void Wheel(float notches)
-        {
-            Input.SetAxis("Mouse ScrollWheel", 0.1f * notches);
-            Frames(1);
-        }
-
         [Fact]
         public void FirstPersonKeyPutsTheCameraAtTheEyeWithTheBodyHiddenAndBack()
         {

@@ -89,6 +89,25 @@ namespace VelraVia.Tests
             Input.Release(key);
         }
 
+        /// <summary>Turns the mouse wheel by notches (in when positive) for one frame.</summary>
+        protected static void Wheel(float notches)
+        {
+            Input.SetAxis("Mouse ScrollWheel", 0.1f * notches);
+            Frames(1);
+        }
+
+        /// <summary>A box collider on the Default layer, as a wall.</summary>
+        protected static GameObject Box(Vector3 center, Vector3 size)
+        {
+            var box = new GameObject("wall");
+            box.transform.position = center;
+            box.AddComponent<BoxCollider>().size = size;
+            return box;
+        }
+
+        protected static void Near(Vector3 expected, Vector3 actual, float within = 0.005f) =>
+            Assert.True((expected - actual).magnitude < within, $"expected {expected}, got {actual}");
+
         /// <summary>The camera's place in the eye's space: x right, y up, z along the look.</summary>
         protected static Vector3 FromEye => Player.m_eye.InverseTransformPoint(GameScene.Camera.transform.position);
 

@@ -40,9 +40,6 @@ namespace VelraVia.Tests
                 i / 2 % 2 == 0 ? b.min.y : b.max.y, i / 4 == 0 ? b.min.z : b.max.z))).ToArray();
         }
 
-        private static void Near(Vector3 want, Vector3 got, float within) =>
-            Assert.True(Vector3.Distance(want, got) < within, $"want {want:F3}, got {got:F3}");
-
         private void FirstPerson()
         {
             Start();
