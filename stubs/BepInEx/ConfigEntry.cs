@@ -111,26 +111,21 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) > 0)
-                throw new ArgumentException("minValue is greater than maxValue.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -146,8 +141,6 @@ namespace BepInEx.Configuration
                 return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public sealed class SettingChangedEventArgs : EventArgs

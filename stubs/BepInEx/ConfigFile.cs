@@ -35,8 +35,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (!ConfigText.CanConvert(typeof(T)))
-                throw new ArgumentException("Settings of type " + typeof(T) + " are not supported.");
             var definition = new ConfigDefinition(section, key);
             if (_byDefinition.TryGetValue(definition, out ConfigEntryBase existing))
                 return (ConfigEntry<T>)existing;

@@ -10,10 +10,6 @@ namespace BepInEx.Configuration
     {
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
-        public static bool CanConvert(Type type) =>
-            type == typeof(bool) || type == typeof(int) || type == typeof(float) || type == typeof(string)
-            || type.IsEnum || type == typeof(KeyboardShortcut) || type == typeof(Color);
-
         public static string ToText(object value, Type type)
         {
             if (type == typeof(bool))
