@@ -77,8 +77,14 @@ namespace VelraVia.Tests
         {
             FirstPerson();
             Character enemy = Enemy();
-            Hit(enemy);
-            Frames(1);
+            // A crossbow shot at an enemy 12 m ahead under the crosshair.
+            Transform camera = GameScene.Camera.transform;
+            enemy.gameObject.layer = Player.gameObject.layer;
+            enemy.transform.position = camera.position + camera.forward * 12f;
+            enemy.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 2.4f, 1f);
+            Tap(KeyCode.Mouse0);
+            for (int i = 0; i < 30 && !Ticks.Any(); i++) Frames(1);
+            Assert.Equal(40f, enemy.GetHealth());
             Assert.Equal(new[] { 45f, 135f, -135f, -45f }, Ticks.Select(d => Mathf.Round(d.angle)));
             Assert.All(Ticks, d => Assert.Equal(8f, d.rect.width, 3));
             Assert.All(Ticks, d => Assert.Equal(1f, d.color.g));

@@ -60,9 +60,9 @@ public static class GameScene
     {
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
-        GameObject bolt = ProjectilePrefab("bolt_projectile", prefabs, 3f, 0.005f);
-        GameObject arrow = ProjectilePrefab("arrow_projectile", prefabs, 5f, 0.01f);
-        GameObject fireball = ProjectilePrefab("staff_fireball_projectile", prefabs, 0f, 0f);
+        GameObject bolt = ProjectilePrefab("bolt_projectile", prefabs, 3f, 0.005f, 60f);
+        GameObject arrow = ProjectilePrefab("arrow_projectile", prefabs, 5f, 0.01f, 40f);
+        GameObject fireball = ProjectilePrefab("staff_fireball_projectile", prefabs, 0f, 0f, 50f);
 
         Bolt = Item("BoltBone", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.None, new Attack().Ranged(bolt, 0f, 0f, 1f, 1f), null, prefabs);
         Arrow = Item("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.None, new Attack().Ranged(arrow, 0f, 0f, 1f, 1f), null, prefabs);
@@ -220,12 +220,13 @@ public static class GameScene
     private static AnimatorControllerParameter Parameter(string name, AnimatorControllerParameterType type) =>
         new AnimatorControllerParameter { name = name, type = type };
 
-    private static GameObject ProjectilePrefab(string name, GameObject prefabs, float gravity, float drag)
+    private static GameObject ProjectilePrefab(string name, GameObject prefabs, float gravity, float drag, float damage)
     {
         GameObject prefab = Child(name, prefabs.transform);
         var projectile = prefab.AddComponent<Projectile>();
         projectile.m_gravity = gravity;
         projectile.m_drag = drag;
+        projectile.m_damage = damage;
         return prefab;
     }
 

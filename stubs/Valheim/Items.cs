@@ -1,6 +1,7 @@
 // Stands in for the game's items and ranged attacks: ItemDrop, Skills, Attack, Projectile (plain versions of the
 // game's: a projectile attack spawns its projectile with spread and speed, and pushes the shooter back).
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -123,11 +124,13 @@ public class Attack
     }
 }
 
-/// <summary>A shot in flight: gravity, then drag against the square of its speed, each physics step.</summary>
+/// <summary>A shot in flight: gravity, then drag against the square of its speed, each physics step; it hits the
+/// first character other than its shooter on its path and is gone.</summary>
 public class Projectile : MonoBehaviour
 {
     public float m_gravity;
     public float m_drag;
+    public float m_damage;
     public Vector3 m_vel;
     public Character m_owner;
 
@@ -147,6 +150,16 @@ public class Projectile : MonoBehaviour
         m_vel += Vector3.down * (m_gravity * dt);
         float speed = m_vel.magnitude;
         if (speed > 0.0001f) m_vel -= m_vel / speed * (speed * speed * m_drag * dt);
-        transform.position += m_vel * dt;
+        Vector3 from = transform.position, step = m_vel * dt;
+        transform.position += step;
+        foreach (RaycastHit hit in Physics.RaycastAll(from, step, step.magnitude, ~0, QueryTriggerInteraction.Ignore)
+                     .OrderBy(h => h.distance))
+        {
+            Character target = hit.collider.GetComponentInParent<Character>();
+            if (target == null || target == m_owner) continue;
+            target.Damage(new HitData { m_attacker = m_owner.GetZDOID(), m_damage = m_damage });
+            Destroy(gameObject);
+            return;
+        }
     }
 }
