@@ -109,7 +109,7 @@ namespace VelraVia
       // sets these flags again.
       Active = false;
       FpsCamera.Active = false;
-      Zoom.BeforeCameraUpdate(__instance);
+      Zoom.BeforeCameraUpdate(__instance, ___m_distance);
       FpsCamera.BeforeCameraUpdate(___m_distance);
     }
 

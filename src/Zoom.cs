@@ -44,9 +44,10 @@ namespace VelraVia
             return baseValue;
         }
 
-        internal static void BeforeCameraUpdate(GameCamera camera)
+        internal static void BeforeCameraUpdate(GameCamera camera, float distance)
         {
             if (camera == null) return;
+            _distBefore = distance;
             bool enabled = Plugin.Enabled.Value;
 
             // A positive ShipMaxDistance replaces the game's boat distance.
@@ -138,7 +139,8 @@ namespace VelraVia
             }
             else
             {
-                _shipDistance = distance;
+                // The game has already clamped the distance to the land limit on this frame.
+                _shipDistance = _distBefore;
                 // Nothing is restored if no land distance was recorded, such as after boarding
                 // while ShipZoom was off.
                 if (_beforeShipDistance > 0f)
@@ -149,5 +151,6 @@ namespace VelraVia
 
         private static float _beforeShipDistance = -1f;
         private static float _shipDistance = -1f;
+        private static float _distBefore;
     }
 }

@@ -335,11 +335,13 @@ namespace VelraVia.Tests
             Start();
             Sadle saddle = Mount();
             var ship = new GameObject("Karve").AddComponent<Ship>();
+            // Past the land limit (6 m), so the ship's distance must be kept from before the game's clamp on leaving.
+            Plugin.ShipMaxDistance.Value = 15f;
             var places = new (Action<bool> Enter, ConfigEntry<float> Setting, float First)[]
             {
                 (on => GameScene.Equip(on ? GameScene.Bow : null), Plugin.RangedZoom, 3.2f),
                 (on => Player.m_doodadController = on ? saddle : null, Plugin.MountZoom, 5.5f),
-                (on => Player.m_controlledShip = on ? ship : null, Plugin.ShipZoom, 6f),
+                (on => Player.m_controlledShip = on ? ship : null, Plugin.ShipZoom, 10f),
             };
             foreach ((Action<bool> enter, ConfigEntry<float> setting, float first) in places)
             {
