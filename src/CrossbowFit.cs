@@ -115,8 +115,8 @@ namespace VelraVia
                 shape.Roll = 90f;
                 size = new Vector3(size.y, size.x, size.z);
             }
-            // The center is turned by the same roll, so it matches the swapped size.
-            Vector3 center = Quaternion.Euler(0f, 0f, shape.Roll) * bounds.center;
+            // The center is turned back by the same roll, as ToCanon turns the mesh, so it matches the swapped size.
+            Vector3 center = Quaternion.Euler(0f, 0f, -shape.Roll) * bounds.center;
             shape.Mid = 0f;
             // The top of the bounds, held to 0.03..0.12, the band the measured rails fall in.
             shape.Rail = Mathf.Clamp(center.y + size.y * 0.5f, 0.03f, 0.12f);

@@ -39,7 +39,7 @@ namespace VelraVia
         public Quaternion ToCanon
         {
             // Applied to a vector, the roll acts first, then the yaw, and Extra last.
-            get { return Extra * Quaternion.Euler(0, -Yaw, 0) * Quaternion.Euler(0, 0, Roll); }
+            get { return Extra * Quaternion.Euler(0, -Yaw, 0) * Quaternion.Euler(0, 0, -Roll); }
         }
 
         /// <summary>

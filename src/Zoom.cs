@@ -125,6 +125,9 @@ namespace VelraVia
 
             if (onShip == _wasOnShip) return;
             _wasOnShip = onShip;
+            // A boarding forgets the land distance of an earlier trip, so none is restored after
+            // boarding while ShipZoom was off.
+            if (onShip) _beforeShipDistance = -1f;
             // The state is updated before this check, so enabling ShipZoom later does not fire a
             // stale transition.
             if (target <= 0f) return;

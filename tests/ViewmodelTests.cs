@@ -247,13 +247,22 @@ namespace VelraVia.Tests
         public void ACrossbowNotInTheTableIsJudgedFromItsBoundsAndTheLogNamesEachOnce()
         {
             FirstPerson();
-            Frames(10);
-            Quaternion rolled = Quaternion.Euler(0f, 0f, -90f);
+            Plugin.VmIdle.Value = 0f;
+            Frames(60);
+            Vector3 up = Copy.localRotation * Vector3.up, sight = Sight;
+            Quaternion rolled = Quaternion.Euler(0f, 0f, 90f);
             Player.EquipItem(Crossbow("CrossbowRolled", rolled));
             Frames(60);
             Assert.Contains(Log, l => l.Contains("Viewmodel: CrossbowRolled judged from its size (not in the table), turn 0.0, roll 90."));
             Vector3 size = Extent(Corners(Copy));
             Assert.True(size.x > 3f * size.y, size.ToString());
+            // The roll is undone, top side up, and the top of its bounds is the rail under the sight.
+            Assert.InRange(Vector3.Angle(up, Copy.localRotation * (rolled * Vector3.up)), 0f, 1f);
+            Near(sight, InRoot(Copy, rolled * new Vector3(0f, 0.075f, 0f)), 0.005f);
+            // A table row with a 90 degree roll undoes it too.
+            Player.EquipItem(Crossbow("VACrossbowModerNew", rolled));
+            Frames(60);
+            Assert.InRange(Vector3.Angle(up, Copy.localRotation * (rolled * Vector3.up)), 0f, 1f);
             // A name in the table keeps the table's shape, though its bounds look rolled.
             Player.EquipItem(Crossbow("CrossbowRipper", rolled));
             Frames(60);
