@@ -112,7 +112,7 @@ internal static class Viewmodel
         item?.m_shared != null && item.m_shared.m_skillType == Skills.SkillType.Crossbows;
 
     internal static bool HoldsCrossbow(Player player) =>
-        player != null && IsCrossbow(((Humanoid)player).GetCurrentWeapon());
+        player != null && IsCrossbow(player.GetCurrentWeapon());
 
     internal static GameObject Instance(VisEquipment vis, bool left)
     {
@@ -319,8 +319,8 @@ internal static class Viewmodel
     /// <summary>Picks up new weapons, throws away ones that have gone.</summary>
     private static void UpdateHeld(Player player)
     {
-        VisEquipment vis = ((Humanoid)player).GetVisEquipment();
-        ItemDrop.ItemData current = ((Humanoid)player).GetCurrentWeapon();
+        VisEquipment vis = player.GetVisEquipment();
+        ItemDrop.ItemData current = player.GetCurrentWeapon();
 
         // "Which hand" is decided by the character's own item, not by the instance.
         ItemDrop.ItemData inRight = _rightItem?.GetValue(player) as ItemDrop.ItemData;

@@ -32,7 +32,7 @@ namespace VelraVia
             if (player == null) return false;
             if (player.GetControlledShip() != null) return true;
             return Plugin.ShipZoomOnDeck.Value
-                   && ((Character)player).GetStandingOnShip() != null;
+                   && player.GetStandingOnShip() != null;
         }
 
         private static float BaseOf(float field, ref float last, ref float baseValue)
@@ -75,7 +75,7 @@ namespace VelraVia
             {
                 Player player = Player.m_localPlayer;
                 if (player != null && player.GetControlledShip() == null
-                    && ((Character)player).GetStandingOnShip() != null)
+                    && player.GetStandingOnShip() != null)
                 {
                     maxDist = Mathf.Max(maxDist, shipMax);
                 }
