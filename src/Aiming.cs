@@ -576,16 +576,16 @@ namespace VelraVia
             float previous = 0f;
             // 2500 steps at the usual 0.02 s step is 50 s of flight, which bounds the work per
             // shot.
-            for (int stop = 0; stop < 2500; stop++)
+            for (int tick = 0; tick < 2500; tick++)
             {
                 velocity += Vector3.down * (gravity * step);
-                float section = velocity.magnitude;
-                if (section > 0.0001f)
+                float speed = velocity.magnitude;
+                if (speed > 0.0001f)
                 {
                     // Drag grows with the square of the speed and acts against the direction of
                     // flight. Gravity is applied first, so each step uses the velocity gravity has
                     // already bent.
-                    velocity += -velocity / section * (section * section * drag * step);
+                    velocity += -velocity / speed * (speed * speed * drag * step);
                 }
                 Vector3 next = position + velocity * step;
                 float travelled = Vector3.Dot(next - start, along);
@@ -600,7 +600,7 @@ namespace VelraVia
                 }
                 // A shot that stops gaining ground after its first ten steps never reaches the
                 // plane, so the search gives up rather than running out all 2500 steps.
-                if (stop > 10 && travelled <= previous)
+                if (tick > 10 && travelled <= previous)
                 {
                     return false;
                 }

@@ -204,28 +204,28 @@ namespace VelraVia
                 _dst = dstOut.ToArray();
 
                 HashSet<Renderer> keep = new HashSet<Renderer>();
-                Transform d2;
-                Renderer dr;
-                if (map.TryGetValue(body.transform, out d2))
+                Transform bodyCopy;
+                Renderer bodyRenderer;
+                if (map.TryGetValue(body.transform, out bodyCopy))
                 {
-                    dr = d2.GetComponent<Renderer>();
-                    if (dr != null) keep.Add(dr);
+                    bodyRenderer = bodyCopy.GetComponent<Renderer>();
+                    if (bodyRenderer != null) keep.Add(bodyRenderer);
                 }
                 int parts = 0;
                 List<GameObject> chest = Viewmodel.ChestInstances(vis);
                 if (chest != null)
                 {
-                    foreach (GameObject ce in chest)
+                    foreach (GameObject piece in chest)
                     {
-                        if (ce == null) continue;
-                        foreach (Renderer r in ce.GetComponentsInChildren<Renderer>(true))
+                        if (piece == null) continue;
+                        foreach (Renderer r in piece.GetComponentsInChildren<Renderer>(true))
                         {
                             // Only mesh renderers are kept from the chest armour, and each copy
                             // renderer is counted once.
                             if (!(r is SkinnedMeshRenderer) && !(r is MeshRenderer)) continue;
                             if (!map.TryGetValue(r.transform, out Transform d)) continue;
-                            Renderer nr = d.GetComponent<Renderer>();
-                            if (nr != null && keep.Add(nr)) parts++;
+                            Renderer copyRenderer = d.GetComponent<Renderer>();
+                            if (copyRenderer != null && keep.Add(copyRenderer)) parts++;
                         }
                     }
                 }
@@ -240,7 +240,7 @@ namespace VelraVia
                 Viewmodel.SetupRenderers(rig);
                 // The copy takes each renderer's enabled state from the body, so every kept
                 // renderer is switched on.
-                foreach (Renderer rr in rig.GetComponentsInChildren<Renderer>(true)) rr.enabled = true;
+                foreach (Renderer renderer in rig.GetComponentsInChildren<Renderer>(true)) renderer.enabled = true;
 
                 _sChest = Bone(animator, HumanBodyBones.UpperChest, HumanBodyBones.Chest, HumanBodyBones.Spine);
                 // The neck falls back to the head.
@@ -500,7 +500,7 @@ namespace VelraVia
             float reach = target.magnitude;
             if (up < 0.0001f || lo < 0.0001f || reach < 0.0001f) return;
 
-            Vector3 out0 = target / reach;
+            Vector3 dir = target / reach;
             // Clamp the reach so a triangle with sides up and lo can close and the root below
             // stays real. With up 0.3 and lo 0.25, reach stays within 0.051 to 0.5445.
             reach = Mathf.Clamp(reach, Mathf.Abs(up - lo) + 0.001f, (up + lo) * 0.999f);
@@ -511,12 +511,12 @@ namespace VelraVia
             float across = Mathf.Sqrt(Mathf.Max(0f, up * up - along * along));
             // Only the part of the hint at right angles to the reach picks the elbow's side. If
             // the hint points along the reach, a side at right angles to forward is used instead.
-            Vector3 bend = arm.Hint - Vector3.Dot(arm.Hint, out0) * out0;
-            if (bend.sqrMagnitude < 1e-6f) bend = Vector3.Cross(out0, Vector3.forward);
+            Vector3 bend = arm.Hint - Vector3.Dot(arm.Hint, dir) * dir;
+            if (bend.sqrMagnitude < 1e-6f) bend = Vector3.Cross(dir, Vector3.forward);
             bend.Normalize();
 
-            Vector3 pole = a + out0 * along + bend * across;
-            Vector3 goal = a + out0 * reach;
+            Vector3 pole = a + dir * along + bend * across;
+            Vector3 goal = a + dir * reach;
 
             // The upper arm turns first, which moves the elbow and hand. Their positions are read
             // again before the forearm is aimed.

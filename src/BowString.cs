@@ -212,8 +212,8 @@ namespace VelraVia
             Vector3[] v = mesh.vertices;
             if (v.Length < 8) return null;
 
-            Vector3 centroid = mesh.bounds.center;
-            Vector3 a = Farthest(v, centroid);
+            Vector3 center = mesh.bounds.center;
+            Vector3 a = Farthest(v, center);
             // Farthest from the center, then farthest from that, gives the two ends of the longest
             // span.
             Vector3 b = Farthest(v, a);
@@ -236,8 +236,7 @@ namespace VelraVia
             }
 
             // The string the tips mark: the straight line between them.
-            Vector3 ab = b1 - a1;
-            Vector3 direction = ab.normalized;
+            Vector3 direction = (b1 - a1).normalized;
             // Project both tips onto that line so A and B lie on the string, not on the limbs.
             Vector3 A = a1 + direction * Vector3.Dot(a - a1, direction);
             Vector3 B = a1 + direction * Vector3.Dot(b - a1, direction);
@@ -247,7 +246,7 @@ namespace VelraVia
             float band = length * TipBand;
             List<int> index = new List<int>();
             List<float> t = new List<float>();
-            int string_ = 0;
+            int middle = 0;
             Vector3 belly = Vector3.zero;
             int curved = 0;
             for (int i = 0; i < v.Length; i++)
@@ -263,7 +262,7 @@ namespace VelraVia
                     t.Add(Mathf.Clamp01(along));
                     // Only vertices in the middle 20-80% count, so the vertex clusters at the tips
                     // alone never pass as a string.
-                    if (along > 0.2f && along < 0.8f) string_++;
+                    if (along > 0.2f && along < 0.8f) middle++;
                 }
                 else if (along > 0.35f && along < 0.65f && distance > band * 4f)
                 {
@@ -271,7 +270,7 @@ namespace VelraVia
                     curved++;
                 }
             }
-            if (string_ < 2)
+            if (middle < 2)
             {
                 found.Add(mesh.name + " has no string vertices between its tips");
                 return null;
@@ -435,10 +434,10 @@ namespace VelraVia
         {
             Vector3 sum = Vector3.zero;
             int n = 0;
-            float length = axis.sqrMagnitude;
+            float lengthSquared = axis.sqrMagnitude;
             foreach (Vector3 p in v)
             {
-                float along = Vector3.Dot(p - a, axis) / length;
+                float along = Vector3.Dot(p - a, axis) / lengthSquared;
                 if (along < from || along > to) continue;
                 if ((p - (a + axis * along)).magnitude >= radius) continue;
                 sum += p;

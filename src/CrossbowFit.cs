@@ -178,11 +178,11 @@ namespace VelraVia
 
             // Left hand supports the forestock at the forestock's own height and reach.
             Vector3 fwdL = new Vector3(0.55f, 0.12f, 0.83f).normalized;
-            Vector3 beltyL = Across(new Vector3(0.08f, 1f, 0f), fwdL);
+            Vector3 bellyL = Across(new Vector3(0.08f, 1f, 0f), fwdL);
             // The left wrist is centred on Mid, 6 mm under the forestock.
             Vector3 wristL = new Vector3(shape.Mid * scale, shape.ForeY * scale - 0.006f, shape.ForeZ * scale) + leftShift;
-            left.Rot = Quaternion.LookRotation(beltyL, fwdL);
-            left.Pos = wristL - fwdL * palmReach - beltyL * palmDepth;
+            left.Rot = Quaternion.LookRotation(bellyL, fwdL);
+            left.Pos = wristL - fwdL * palmReach - bellyL * palmDepth;
         }
 
         // The part of dir square to axis; falls back to a fixed direction when dir is near-parallel to axis.

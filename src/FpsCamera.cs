@@ -326,7 +326,7 @@ namespace VelraVia
 
             bool swimming = player.IsSwimming();
             bool grounded = player.IsOnGround() && !swimming;
-            float m = Plugin.VmSmoothness.Value;
+            float smooth = Plugin.VmSmoothness.Value;
 
             // Speed01 is the planar speed as a share of m_speed, capped at 1.8. It drops to 0 off
             // the ground and in water.
@@ -336,7 +336,7 @@ namespace VelraVia
 
             // Sprint needs a run at more than 80% of m_speed, and aiming must be mostly off.
             bool sprinting = player.IsRunning() && grounded && planar > refSpeed * 0.8f && TpsCamera.AimBlend < 0.3f;
-            Sprint = Damp(Sprint, sprinting ? 1f : 0f, ref _sprintVel, 0.22f * m, step);
+            Sprint = Damp(Sprint, sprinting ? 1f : 0f, ref _sprintVel, 0.22f * smooth, step);
             Strafe = Damp(Strafe, Mathf.Clamp(local.x / refSpeed, -1f, 1f), ref _strafeVel, 0.15f, step);
             AirW = Damp(AirW, !player.IsOnGround() && !swimming ? 1f : 0f, ref _airVel, 0.12f, step);
 
@@ -554,18 +554,18 @@ namespace VelraVia
             foreach (Renderer renderer in Gone) Hidden.Remove(renderer);
 
             VisEquipment equipment = player.GetVisEquipment();
-            GameObject back = Viewmodel.Instance(equipment, false);
-            GameObject belt = Viewmodel.Instance(equipment, true);
+            GameObject rightItem = Viewmodel.Instance(equipment, false);
+            GameObject leftItem = Viewmodel.Instance(equipment, true);
 
             foreach (Renderer renderer in player.GetComponentsInChildren<Renderer>(true))
             {
                 if (renderer == null || Hidden.ContainsKey(renderer)) continue;
 
-                bool part = renderer is ParticleSystemRenderer || renderer is TrailRenderer || renderer is LineRenderer;
-                bool keepOnBell = part && (Under(renderer.transform, back) || Under(renderer.transform, belt));
-                // Particle, trail and line renderers are left alone unless they sit under the back
-                // or belt instance.
-                if (part && !keepOnBell) continue;
+                bool effect = renderer is ParticleSystemRenderer || renderer is TrailRenderer || renderer is LineRenderer;
+                bool onHeldItem = effect && (Under(renderer.transform, rightItem) || Under(renderer.transform, leftItem));
+                // Particle, trail and line renderers are left alone unless they sit under the item
+                // in either hand.
+                if (effect && !onHeldItem) continue;
 
                 // Each renderer is stored once, so the saved mode is always the one from before
                 // hiding.
@@ -574,7 +574,7 @@ namespace VelraVia
                 // Shadows-only keeps the shadow with the body unseen. Cloth gets no shadow at all
                 // when VmReceiveShadows is set.
                 renderer.shadowCastingMode = cloth ? ShadowCastingMode.Off : ShadowCastingMode.ShadowsOnly;
-                if ((Under(renderer.transform, back) || Under(renderer.transform, belt)) && !renderer.forceRenderingOff)
+                if ((Under(renderer.transform, rightItem) || Under(renderer.transform, leftItem)) && !renderer.forceRenderingOff)
                 {
                     renderer.forceRenderingOff = true;
                     ForcedOff.Add(renderer);

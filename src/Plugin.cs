@@ -202,7 +202,7 @@ namespace VelraVia
             StrafeLegs.Apply(_harmony);
 
             // Only a warning: both mods still load.
-            if (Chainloader(OldTpsGuid))
+            if (Loaded(OldTpsGuid))
                 Log.LogWarning("DranezaThirdPersonShooter is still installed. Remove it: VelraVia " +
                                "replaces it, and two camera mods fight over the camera.");
             Log.LogInfo($"VelraVia {Version} is ready. View {(FpsCamera.Wanted ? "first person" : "third person")}, " +
@@ -220,9 +220,9 @@ namespace VelraVia
             var changed = (e == null) ? null : e.ChangedSetting;
             // Only these three settings need the item setup rebuilt; any other change only marks
             // the viewmodel and the crosshair for a redraw.
-            bool order = changed == null || changed == VmItemRotations || changed == VmParticles
+            bool rebuild = changed == null || changed == VmItemRotations || changed == VmParticles
                          || changed == VmReceiveShadows;
-            Viewmodel.MarkDirty(order);
+            Viewmodel.MarkDirty(rebuild);
             Crosshair.MarkDirty();
         }
 
@@ -376,7 +376,7 @@ namespace VelraVia
         /// <summary>
         /// True when a plugin with this id was loaded by BepInEx.
         /// </summary>
-        private static bool Chainloader(string guid)
+        private static bool Loaded(string guid)
         {
             return BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(guid);
         }
@@ -385,7 +385,7 @@ namespace VelraVia
         {
             // Ready counts only when the plugin is loaded and its static Ready field is a bool set
             // to true. Any missing piece gives false.
-            if (!Chainloader(CombatFeelGuid))
+            if (!Loaded(CombatFeelGuid))
                 return false;
             var plugin = AccessTools.TypeByName("DranezaCombatFeel.Plugin");
             var ready = (plugin == null) ? null : AccessTools.Field(plugin, "Ready");

@@ -278,22 +278,22 @@ namespace VelraVia
       _dist = Damp(_dist, ___m_distance, ref _distVel, Plugin.ZoomSmoothing.Value, step);
 
       // Feel: sprint or mount FOV
-      float mounting;
+      float fovBoost;
       if (mounted)
       {
         // The mount's speed widens the FOV and, smoothed, pulls the camera back.
         float speed = MountSpeed(player, step);
         _mountPull = Damp(_mountPull, speed, ref _mountPullVel, 0.8f, step);
-        mounting = Plugin.MountFov.Value * speed;
+        fovBoost = Plugin.MountFov.Value * speed;
       }
       else
       {
         bool runNow = player.IsRunning() && AimBlend < 0.5f && mode != CameraMode.Vanilla;
-        mounting = runNow ? Plugin.SprintFov.Value : 0f;
+        fovBoost = runNow ? Plugin.SprintFov.Value : 0f;
         _mountPull = 0f;
         _mountPullVel = 0f;
       }
-      _sprintFov = Damp(_sprintFov, mounting, ref _sprintFovVel, mounted ? 0.7f : 0.35f, step);
+      _sprintFov = Damp(_sprintFov, fovBoost, ref _sprintFovVel, mounted ? 0.7f : 0.35f, step);
       StepFeel(step);
 
       // Vanilla mode with nothing left to blend hands placement back to Valheim, and the next

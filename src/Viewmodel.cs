@@ -326,7 +326,7 @@ internal static class Viewmodel
         ItemDrop.ItemData inRight = _rightItem?.GetValue(player) as ItemDrop.ItemData;
         ItemDrop.ItemData inLeft = _leftItem?.GetValue(player) as ItemDrop.ItemData;
 
-        ItemDrop.ItemData righthand = null;
+        ItemDrop.ItemData item = null;
         GameObject source = null;
         if (IsCrossbow(current))
         {
@@ -335,11 +335,11 @@ internal static class Viewmodel
             if (current == inRight) source = Instance(vis, left: false);
             else if (current == inLeft) source = Instance(vis, left: true);
 
-            righthand = source ? current : null;
+            item = source ? current : null;
         }
 
         Held before = _main;
-        _main = Refresh(_main, source, righthand);
+        _main = Refresh(_main, source, item);
 
         // A fresh weapon, or one swapped for another — it comes up from below, recoil reset.
         if (_main != null && _main != before)
@@ -464,7 +464,7 @@ internal static class Viewmodel
     internal static void Strip(GameObject clone, HashSet<Renderer> noSync, bool keepParticles,
         HashSet<Renderer> keepOnly)
     {
-        var keep = new List<Component>();
+        var remove = new List<Component>();
         // Transforms are never added to the list, since Unity cannot remove them; everything else
         // that is not kept ends up in the list.
         foreach (Component c in clone.GetComponentsInChildren<Component>(true))
@@ -504,25 +504,25 @@ internal static class Viewmodel
                     }
             }
 
-            keep.Add(c);
+            remove.Add(c);
         }
 
         // Scripts first, twice, for those that another script depends on.
         for (int pass = 0; pass < 2; pass++)
-            foreach (Component c in keep)
+            foreach (Component c in remove)
                 if (c != null && c is MonoBehaviour) Kill(c);
 
         // After the scripts: joints, cloth and particle systems, which can hold on to other parts
         // of the object.
-        foreach (Component c in keep)
+        foreach (Component c in remove)
             if (c != null && (c is Joint || c.GetType().Name == "Cloth" || c is ParticleSystem)) Kill(c);
 
         // MeshFilters are left for last because a renderer still on the object may need them.
-        foreach (Component c in keep)
+        foreach (Component c in remove)
             if (c != null && c is not MeshFilter) Kill(c);
 
         // The last pass takes whatever an earlier pass could not remove.
-        foreach (Component c in keep)
+        foreach (Component c in remove)
             if (c != null) Kill(c);
     }
 
@@ -566,9 +566,9 @@ internal static class Viewmodel
 
     private static void PairRenderers(Held held)
     {
-        var spr = new List<Renderer>(); var dtr = new List<Renderer>();
-        var sfl = new List<MeshFilter>(); var dfl = new List<MeshFilter>();
-        var sks = new List<SkinnedMeshRenderer>(); var dks = new List<SkinnedMeshRenderer>();
+        var srcR = new List<Renderer>(); var dstR = new List<Renderer>();
+        var srcF = new List<MeshFilter>(); var dstF = new List<MeshFilter>();
+        var srcS = new List<SkinnedMeshRenderer>(); var dstS = new List<SkinnedMeshRenderer>();
         // Pairs are collected in tree order, so the source and copy lists line up index for index.
         if (held.Src != null)
             for (int i = 0; i < held.Src.Length; i++)
@@ -580,17 +580,17 @@ internal static class Viewmodel
                 Renderer rd = d.GetComponent<Renderer>();
                 if (rs && rd && !held.NoSync.Contains(rd)) // Lower LODs are not mirrored.
                 {
-                    spr.Add(rs); dtr.Add(rd);
+                    srcR.Add(rs); dstR.Add(rd);
                 }
                 if (s.GetComponent<MeshFilter>() is MeshFilter fs && fs && d.GetComponent<MeshFilter>() is MeshFilter fd && fd)
                 {
-                    sfl.Add(fs); dfl.Add(fd);
+                    srcF.Add(fs); dstF.Add(fd);
                 }
-                if (rs is SkinnedMeshRenderer ss && ss && rd is SkinnedMeshRenderer sd && sd) { sks.Add(ss); dks.Add(sd); }
+                if (rs is SkinnedMeshRenderer ss && ss && rd is SkinnedMeshRenderer sd && sd) { srcS.Add(ss); dstS.Add(sd); }
             }
-        held.SrcR = spr.ToArray(); held.DstR = dtr.ToArray();
-        held.SrcF = sfl.ToArray(); held.DstF = dfl.ToArray();
-        held.SrcS = sks.ToArray(); held.DstS = dks.ToArray();
+        held.SrcR = srcR.ToArray(); held.DstR = dstR.ToArray();
+        held.SrcF = srcF.ToArray(); held.DstF = dstF.ToArray();
+        held.SrcS = srcS.ToArray(); held.DstS = dstS.ToArray();
     }
 
     /// <summary>
@@ -760,17 +760,17 @@ internal static class Viewmodel
         _point = Damp(_point, _pointOn ? 1f : 0f, ref _pointVel, 0.2f * smooth, dt);
 
         // Wall pull: measured along the camera's line of sight, triggers ignored.
-        float blockedW = 0f;
+        float blocked = 0f;
         if (Plugin.VmWallPull.Value && _main != null &&
             Physics.Raycast(camera.transform.position, camera.transform.forward, out RaycastHit wall, 0.8f, _wallMask,
                 QueryTriggerInteraction.Ignore))
         {
             // A hit at 0.2 or nearer gives full pull, 0.5 gives half, and 0.8 gives none, matching
             // the ray length.
-            blockedW = Mathf.Clamp01(1f - (wall.distance - 0.2f) / 0.6f);
+            blocked = Mathf.Clamp01(1f - (wall.distance - 0.2f) / 0.6f);
         }
 
-        _wall = Damp(_wall, 0f + blockedW, ref _wallVel, 0.15f * smooth, dt);
+        _wall = Damp(_wall, blocked, ref _wallVel, 0.15f * smooth, dt);
 
         // How fast the camera turns — this is what makes the weapon feel inertial.
         Quaternion camRot = camera.transform.rotation;
@@ -848,8 +848,8 @@ internal static class Viewmodel
         float idle = Plugin.VmIdle.Value * (1f - 0.6f * aim) * (1f - Mathf.Clamp01(FpsCamera.Speed01));
         float t = Time.time;
 
-        var humanPos = new Vector3(0f, Mathf.Sin(t * 1.3f) * 0.0022f, 0f) * idle;
-        var humanRot = new Vector3(Mathf.Sin(t * 1.3f) * Depth, Mathf.Sin(t * 0.65f) * 0.25f, 0f) * idle;
+        var idlePos = new Vector3(0f, Mathf.Sin(t * 1.3f) * 0.0022f, 0f) * idle;
+        var idleRot = new Vector3(Mathf.Sin(t * 1.3f) * Depth, Mathf.Sin(t * 0.65f) * 0.25f, 0f) * idle;
 
         float jump = Plugin.VmJump.Value;
         var jumpPos = new Vector3(0f, Mathf.Clamp(-FpsCamera.VerticalVel * 0.004f, -0.03f, 0.03f) * FpsCamera.AirW - FpsCamera.Land * 0.045f, 0f) * jump;
@@ -858,8 +858,8 @@ internal static class Viewmodel
         Spring(ref _recoilPos, ref _recoilPosVel, 90f, 13f, dt);
         Spring(ref _recoilRot, ref _recoilRotVel, 90f, 13f, dt);
 
-        _motionPos = _swayPos + armsPos + humanPos + jumpPos + _recoilPos + shotPos;
-        _motionRot = _sway + armsRot + humanRot + jumpRot + _recoilRot + shotRot;
+        _motionPos = _swayPos + armsPos + idlePos + jumpPos + _recoilPos + shotPos;
+        _motionRot = _sway + armsRot + idleRot + jumpRot + _recoilRot + shotRot;
     }
 
     /// <summary>
