@@ -15,8 +15,9 @@ namespace VelraVia
     /// </summary>
     internal static class BowString
     {
-        /// <summary>How far off the segment a vertex may be to count as string, in string lengths.</summary>
+        /// <summary>How far around each tip vertices are averaged, in string lengths.</summary>
         private const float TipBand = 0.015f;
+        /// <summary>How far off the segment a vertex may be to count as string, in string lengths.</summary>
         private const float StringRadius = 0.015f;
         /// <summary>
         /// How far from the first guessed line a vertex may be when the middle of the string is
@@ -243,7 +244,7 @@ namespace VelraVia
             Vector3 axis = B - A;
             length = axis.magnitude;
 
-            float band = length * TipBand;
+            float band = length * StringRadius;
             List<int> index = new List<int>();
             List<float> t = new List<float>();
             int middle = 0;

@@ -620,7 +620,7 @@ namespace VelraVia
       {
         // Only consider a swap once the side has settled on the chosen shoulder (sign within 0.9)
         // and less than half of the sideways sweep was clear.
-        if (_sign * wanted < SideFree || freeNow >= SideBlocked)
+        if (_sign * wanted < 0.9f || freeNow >= SideBlocked)
         {
           _swapTimer = 0f;
           return;

@@ -286,7 +286,7 @@ internal static class Viewmodel
         // The ratio is the design FOV tangent over the camera FOV tangent. For example, a design
         // of 60° and a camera of 90° give tan 30° / tan 45° ≈ 0.577. The clamp keeps it between
         // 0.3 and 3.
-        ratio = Mathf.Clamp(ratio, Depth, 3f);
+        ratio = Mathf.Clamp(ratio, 0.3f, 3f);
         // Only depth is stretched, so the weapon keeps its on-screen size while the FOV changes.
         // At ratio 0.577 the z scale is 0.3 · 0.577 ≈ 0.173.
         t.localScale = new Vector3(Depth, Depth, Depth * ratio);
@@ -810,7 +810,7 @@ internal static class Viewmodel
         float bob = Plugin.VmBob.Value * Mathf.Lerp(1f, Plugin.VmAimBob.Value, aim);
         float amount = Mathf.Clamp01(FpsCamera.Speed01) * bob;
         float phase = FpsCamera.Phase;
-        float runness = FpsCamera.Sprint * Mathf.Min(1f, Plugin.VmSprintPose.Value + Depth);
+        float runness = FpsCamera.Sprint * Mathf.Min(1f, Plugin.VmSprintPose.Value + 0.3f);
 
         float sineStep = Mathf.Sin(phase);
         // The value runs from −1.27 to 0.73, so the hand dips further than it rises.
@@ -849,7 +849,7 @@ internal static class Viewmodel
         float t = Time.time;
 
         var idlePos = new Vector3(0f, Mathf.Sin(t * 1.3f) * 0.0022f, 0f) * idle;
-        var idleRot = new Vector3(Mathf.Sin(t * 1.3f) * Depth, Mathf.Sin(t * 0.65f) * 0.25f, 0f) * idle;
+        var idleRot = new Vector3(Mathf.Sin(t * 1.3f) * 0.3f, Mathf.Sin(t * 0.65f) * 0.25f, 0f) * idle;
 
         float jump = Plugin.VmJump.Value;
         var jumpPos = new Vector3(0f, Mathf.Clamp(-FpsCamera.VerticalVel * 0.004f, -0.03f, 0.03f) * FpsCamera.AirW - FpsCamera.Land * 0.045f, 0f) * jump;
@@ -1100,7 +1100,7 @@ internal static class Viewmodel
         if (amount <= 0f) return;
 
         // Weaker while aiming.
-        float standing = 1f - Depth * TpsCamera.AimBlend;
+        float standing = 1f - 0.3f * TpsCamera.AimBlend;
 
         // Like the other kicks, this adds spring velocity. A second shot before the first settles
         // adds on top of it.
