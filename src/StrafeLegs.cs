@@ -308,7 +308,7 @@ namespace VelraVia
         }
 
         /// <summary>
-        /// This runs as a prefix of GameCamera.LateUpdate, after this frame's animators have posed
+        /// This runs as a postfix of GameCamera.LateUpdate, after this frame's animators have posed
         /// both skeletons, so the bones written here are the ones drawn.
         /// </summary>
         private static void LateTick()
