@@ -411,7 +411,7 @@ internal static class Viewmodel
                 held.Src = held.Dst = null;
             }
 
-            // ORDER: the clone is measured only after Strip, so that removed parts do not enlarge the measurement.
+            // The clone is measured only after Strip, so that removed parts do not enlarge the measurement.
             Strip(clone, held.NoSync, Plugin.VmParticles.Value, null);
 
             SetupRenderers(clone);
@@ -422,7 +422,7 @@ internal static class Viewmodel
             Vector3 scale = source.transform.lossyScale;
             held.Scale = Mathf.Max(0.0001f, (Mathf.Abs(scale.x) + Mathf.Abs(scale.y) + Mathf.Abs(scale.z)) / 3f);
 
-            // HIERARCHY: the clone goes under the root, which follows the camera. This comes before
+            // The clone goes under the root, which follows the camera. This comes before
             // Measure, which skips what is not active in the hierarchy (all of it under the holder).
             clone.transform.SetParent(_root.transform, false);
             Bounds bounds = Measure(held);
